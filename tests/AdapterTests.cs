@@ -77,10 +77,11 @@ public sealed class AdapterTests
     [Fact]
     public async Task ControlsChangeTheServiceState()
     {
+        var spooler=await Service("Spooler");
         foreach(var (tool,state) in new[]{("stop","Stopped"),("start","Running"),("pause","Paused"),("continue","Running")})
-        {Assert.True((await Run(tool,await Service("Spooler"))).Success,tool); Assert.Equal(state,(await Service("Spooler")).Status);}
-        var before=await Service("Spooler"); Assert.True((await Run("restart",before)).Success);
-        var after=await Service("Spooler"); Assert.Equal("Running",after.Status); Assert.NotEqual(before.Detail.Split(" • ")[1],after.Detail.Split(" • ")[1]);
+        {Assert.True((await Run(tool,spooler)).Success,tool); spooler=await Service("Spooler"); Assert.Equal(state,spooler.Status);}
+        Assert.True((await Run("restart",spooler)).Success);
+        var after=await Service("Spooler"); Assert.Equal("Running",after.Status); Assert.NotEqual(spooler.Detail.Split(" • ")[1],after.Detail.Split(" • ")[1]);
         var stopped=await Run("pause",await Service("Fax")); Assert.False(stopped.Success); Assert.Contains("FAILED 1062",stopped.Output);
     }
 
