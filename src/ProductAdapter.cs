@@ -167,8 +167,8 @@ public sealed class ProductAdapter : IProductAdapter
     /// Svc$1" becomes "My_Svc_1". Different names can therefore share one export or backup file.
     /// </summary>
     static string Safe(string value)=>string.Concat(value.Select(c=>char.IsLetterOrDigit(c)||c=='-'||c=='.'||c=='_'?c:'_'));
-    static string Exports=>System.IO.Path.Combine(SettingsStore.DataDirectory,"ServiceExports");
-    static string StartBackups=>System.IO.Path.Combine(SettingsStore.DataDirectory,"StartModeBackups");
+    static string Exports=>Path.Combine(SettingsStore.DataDirectory,"ServiceExports");
+    static string StartBackups=>Path.Combine(SettingsStore.DataDirectory,"StartModeBackups");
     static string OneLine(string value)=>value.Replace('\r',' ').Replace('\n',' ').Trim();
     /// <summary>
     /// A missing property or a JSON null returns the fallback. Any other value, including numbers,
