@@ -97,7 +97,7 @@ public sealed class ProductAdapter : IProductAdapter
     /// The four sc queries run one after another. Each output is labelled with its verb, and
     /// Success is true only if all four succeed.
     /// </summary>
-    static async Task<ToolResult> Query(string service,CancellationToken ct){var parts=new[]{"qc","qfailure","enumdepend","sdshow"};var output=new List<string>();bool ok=true;foreach(var part in parts){var r=await Sc(part,service,"",ct);output.Add("["+part+"]\r\n"+r.Output);ok&=r.Success;}return new(ok,ok?"Service configuration queried.":"Some service configuration queries failed.",string.Join("\r\n",output));}
+    static async Task<ToolResult> Query(string service,CancellationToken ct){var output=new List<string>();bool ok=true;foreach(var part in new[]{"qc","qfailure","enumdepend","sdshow"}){var r=await Sc(part,service,"",ct);output.Add("["+part+"]\r\n"+r.Output);ok&=r.Success;}return new(ok,ok?"Service configuration queried.":"Some service configuration queries failed.",string.Join("\r\n",output));}
     /// <summary>
     /// The output is written even when some queries failed. The timestamped name keeps earlier
     /// exports, for example "Spooler-20240101-120000.txt" built from Safe(service).
