@@ -143,7 +143,7 @@ public sealed class ProductAdapter : IProductAdapter
     /// Uses the same path extraction as ProcessEvidence. An empty result fails File.Exists, so
     /// Explorer is opened only for an existing file.
     /// </summary>
-    static async Task<ToolResult> OpenBinary(string service,CancellationToken ct){string name=service.Replace("'","''");string path=(await Command.Ps("$s=Get-CimInstance Win32_Service|Where Name -eq '"+name+"';$r=$s.PathName;if($r -match '^\\s*\"([^\"]+)\"'){$matches[1]}elseif($r -match '^\\s*([^ ]+\\.exe)'){$matches[1]}",ct)).Trim();if(!File.Exists(path))return new(false,"The service executable path could not be resolved to a local file.","");Process.Start(new ProcessStartInfo("explorer.exe","/select,\""+path+"\""){UseShellExecute=true});return new(true,"Service binary selected in Explorer.","");}
+    static async Task<ToolResult> OpenBinary(string service,CancellationToken ct){string escaped=service.Replace("'","''");string path=(await Command.Ps("$s=Get-CimInstance Win32_Service|Where Name -eq '"+escaped+"';$r=$s.PathName;if($r -match '^\\s*\"([^\"]+)\"'){$matches[1]}elseif($r -match '^\\s*([^ ]+\\.exe)'){$matches[1]}",ct)).Trim();if(!File.Exists(path))return new(false,"The service executable path could not be resolved to a local file.","");Process.Start(new ProcessStartInfo("explorer.exe","/select,\""+path+"\""){UseShellExecute=true});return new(true,"Service binary selected in Explorer.","");}
     /// <summary>
     /// A failed stop is returned without trying to start. The status is polled up to 20 times at
     /// 500 ms intervals, about 10 seconds in all. Start is then requested whether or not STOPPED
